@@ -73,11 +73,13 @@ internal sealed class Desktop : IDisposable
         using (Process p = Process.Start(new ProcessStartInfo("pkill", arguments) { UseShellExecute = false })) p.WaitForExit();
     }
 
-    /// <summary>Starts the stand-in shell and opens a folder window for each folder.</summary>
+    /// <summary>
+    /// Starts the stand-in shell and opens a folder window for each folder. The shell is not this
+    /// process's child, so that Mono lists it under its own name as it does any other process.
+    /// </summary>
     public void Explorer(params string[] folders)
     {
-        Process shell = Process.Start(Start("explorer.exe", ""));
-        started.Add(shell);
+        using (Process p = Process.Start(Start("sh", "-c \"explorer.exe >/dev/null 2>&1 &\""))) p.WaitForExit();
         WaitFor(() => File.Exists(Path.Combine(State, "shell.pid")));
         foreach (string folder in folders) OpenWindow(folder);
     }

@@ -81,6 +81,16 @@ internal static class Ui
         return (T)field.GetValue(owner);
     }
 
+    /// <summary>Every control inside the root, depth first.</summary>
+    public static IEnumerable<Control> All(Control root)
+    {
+        foreach (Control c in root.Controls)
+        {
+            yield return c;
+            foreach (Control d in All(c)) yield return d;
+        }
+    }
+
     /// <summary>Clicks the control as the mouse does, then lets the window process its messages.</summary>
     public static void Click(Control control)
     {
