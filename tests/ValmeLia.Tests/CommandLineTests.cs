@@ -39,14 +39,14 @@ public class CommandLineTests
         {
             desktop.Explorer("/tmp", "/usr");
             desktop.Set(Settings, "DisableMica", 1);
-            desktop.Set(Settings, "HideCaptionText", 1);
+            desktop.Set(Settings, "HideCaptionIcon", 1);
             desktop.Launch("mono", "\"" + Desktop.Exe + "\" /watch");
             Assert.True(Desktop.WaitFor(() => Lines(desktop.StateFile("attributes")).Length == 4), desktop.StateFile("attributes"));
-            Assert.Equal(new[] { "0x10010 dwm 38 1", "0x10010 nonclient 1 3", "0x10020 dwm 38 1", "0x10020 nonclient 1 3" }, Lines(desktop.StateFile("attributes")));
+            Assert.Equal(new[] { "0x10010 dwm 38 1", "0x10010 nonclient 2 3", "0x10020 dwm 38 1", "0x10020 nonclient 2 3" }, Lines(desktop.StateFile("attributes")));
             // A window opened later gets the options too; the first two are not touched again.
             desktop.OpenWindow("/var");
             Assert.True(Desktop.WaitFor(() => Lines(desktop.StateFile("attributes")).Length == 6), desktop.StateFile("attributes"));
-            Assert.Equal(new[] { "0x10030 dwm 38 1", "0x10030 nonclient 1 3" }, Lines(desktop.StateFile("attributes")).Skip(4));
+            Assert.Equal(new[] { "0x10030 dwm 38 1", "0x10030 nonclient 2 3" }, Lines(desktop.StateFile("attributes")).Skip(4));
             Assert.True(Desktop.WaitFor(() => 0.Equals(desktop.Value(Settings, "MicaLastResult")) && 0.Equals(desktop.Value(Settings, "ThemeLastResult"))));
         }
     }
@@ -70,11 +70,11 @@ public class CommandLineTests
         using (Desktop desktop = Desktop.New("10"))
         {
             desktop.Explorer("/tmp");
-            desktop.Set(Settings, "HideCaptionIcon", 1);
+            desktop.Set(Settings, "HideCaptionText", 1);
             desktop.Launch("mono", "\"" + Desktop.Exe + "\" /watch");
             Assert.True(Desktop.WaitFor(() => Lines(desktop.StateFile("attributes")).Length == 2), desktop.StateFile("attributes"));
             // Mica is off, so the older attribute gets its default: Mica on.
-            Assert.Equal(new[] { "0x10010 dwm 1029 1", "0x10010 nonclient 2 3" }, Lines(desktop.StateFile("attributes")));
+            Assert.Equal(new[] { "0x10010 dwm 1029 1", "0x10010 nonclient 1 3" }, Lines(desktop.StateFile("attributes")));
         }
     }
 
@@ -142,30 +142,25 @@ public class CommandLineTests
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Desktop.Exe + "\"") { UseShellExecute = false };
             start.EnvironmentVariables["HOME"] = desktop.Home;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = desktop.Machine;
+            string[] before = ProgramWindows();
             using (Process program = Process.Start(start))
             {
                 // The message box has the program's title; the options window would be 1060 wide.
-                string window = null;
-                Desktop.WaitFor(() => (window = TopWindowWidth()) != null);
+                string[] shown = null;
+                Desktop.WaitFor(() => (shown = ProgramWindows().Except(before).ToArray()).Length > 0);
                 program.Kill();
-                Assert.NotNull(window);
-                Assert.True(int.Parse(window) < 600, window);
+                Assert.Single(shown);
+                Assert.True(int.Parse(shown[0].Split(' ')[1]) < 600, shown[0]);
             }
         }
     }
 
-    /// <summary>The width of the window titled ValmeLia on the screen, or null.</summary>
-    static string TopWindowWidth()
+    /// <summary>The windows titled ValmeLia on the screen, as "id width".</summary>
+    static string[] ProgramWindows()
     {
         using (Process x = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true }))
-        {
-            foreach (string line in x.StandardOutput.ReadToEnd().Split('\n'))
-            {
-                Match m = Regex.Match(line, "\"ValmeLia\": \\(.*\\)\\s+(\\d+)x(\\d+)");
-                if (m.Success) return m.Groups[2].Value;
-            }
-        }
-        return null;
+            return Regex.Matches(x.StandardOutput.ReadToEnd(), "(0x[0-9a-f]+) \"ValmeLia\": \\(.*\\)\\s+(\\d+)x\\d+")
+                .Cast<Match>().Select(m => m.Groups[1].Value + " " + m.Groups[2].Value).ToArray();
     }
 
     static bool Alive(string pid)

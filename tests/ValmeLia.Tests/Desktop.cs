@@ -66,6 +66,7 @@ internal sealed class Desktop : IDisposable
     {
         foreach (Process p in started) { try { if (!p.HasExited) p.Kill(); } catch { } }
         Pkill("-x explorer.exe");
+        try { Directory.Delete(Path.GetDirectoryName(Home), true); } catch (IOException) { }
     }
 
     public static void Pkill(string arguments)
