@@ -2,9 +2,8 @@
  * Reads the Windows facts the app needs, wraps the registry reads and writes behind every option,
  * keeps the run log that ApplyChanges scans for FAILED lines, and tells Explorer about changes.
  * Registry paths passed to ReadDword, WriteDword and DeleteDword are full paths starting with
- * HKEY_CURRENT_USER\ or HKEY_LOCAL_MACHINE\, the form Registry.GetValue takes. Writes made for
- * the Explorer style are logged and never thrown; the option writers throw and leave logging to
- * their caller.
+ * HKEY_CURRENT_USER\, the form Registry.GetValue takes. Writes made for the Explorer style are
+ * logged and never thrown; the option writers throw and leave logging to their caller.
  */
 using System;
 using System.Collections.Generic;
@@ -94,18 +93,6 @@ namespace ValmeLia.Core
 
         //=============================== registry =================================
 
-        /// <summary>
-        /// Splits a full path into its hive and the subkey path below it; only the two hives the
-        /// app uses are known.
-        /// </summary>
-        private static RegistryKey Hive(string key, out string sub)
-        {
-            int slash = key.IndexOf('\\');
-            sub = slash < 0 ? string.Empty : key.Substring(slash + 1);
-            string hive = slash < 0 ? key : key.Substring(0, slash);
-            return hive.Equals("HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase) ? Registry.LocalMachine : Registry.CurrentUser;
-        }
-
         public static int ReadDword(string key, string name, int def)
         {
             try
@@ -122,13 +109,12 @@ namespace ValmeLia.Core
         }
 
         /// <summary>
-        /// Deletes the named value whatever its type; a missing key or value is not an error.
+        /// Deletes the named value, whatever its type, under a HKEY_CURRENT_USER\ path; a missing
+        /// key or value is not an error.
         /// </summary>
         public static void DeleteDword(string key, string name)
         {
-            string sub;
-            RegistryKey hive = Hive(key, out sub);
-            using (RegistryKey k = hive.OpenSubKey(sub, true))
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(key.Substring(@"HKEY_CURRENT_USER\".Length), true))
                 if (k != null) k.DeleteValue(name, false);
         }
 
