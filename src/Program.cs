@@ -88,8 +88,8 @@ public class Program {
         if (!IsWin11) return;
 
         // Headless mode starts from the current state. Each style pair is written as one value and
-        // its inverse, for example initEx10 = true gives ex10 = true, ex11 = false. A flag can
-        // only turn a value on, so "/e11" on that state leaves both ex10 and ex11 true.
+        // its inverse, for example initEx10 = true gives ex10 = true, ex11 = false. A flag turns
+        // its own side on and the other side of its pair off, so the last flag of a pair wins.
         bool initEx10, initEx11;
         ShellHelper.ReadStyleState(out initEx10, out initEx11);
         bool ex10 = initEx10, ex11 = !initEx10;
@@ -100,10 +100,10 @@ public class Program {
         // refresh and "/r" sets refreshExplicit.
         for (int i = 0; i < args.Length; i++) {
             string f = args[i].ToLowerInvariant();
-            if (f == "/e10") ex10 = true;
-            if (f == "/e11") ex11 = true;
-            if (f == "/c10") mc10 = true;
-            if (f == "/c11") mc11 = true;
+            if (f == "/e10") { ex10 = true; ex11 = false; }
+            if (f == "/e11") { ex11 = true; ex10 = false; }
+            if (f == "/c10") { mc10 = true; mc11 = false; }
+            if (f == "/c11") { mc11 = true; mc10 = false; }
             if (f == "/x") refresh = false;
             if (f == "/r") refreshExplicit = true;
         }
@@ -936,7 +936,7 @@ public class Program {
             sizeSeg.SelectedIndex = IndexOfPt(ptSize);
             sizeSeg.SelectedChanged += delegate { UpdatePreview(); UpdateDirty(); };
             left.Row("Size (pt)", null, sizeSeg, null);
-            previewLbl = new Label { ForeColor = ThemeColors.CText, BackColor = ThemeColors.CCard, TextAlign = ContentAlignment.MiddleLeft };
+            previewLbl = new Label { ForeColor = ThemeColors.CText, BackColor = ThemeColors.CCard, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false };
             left.Free(previewLbl, ThemeColors.S(64));
             Label note = new Label { Text = "Windows 11's newer parts (Start menu, taskbar, Settings) keep their own font. To go back, use Reset to defaults, then Apply.", Font = ThemeColors.F("Segoe UI", 8.25f), ForeColor = ThemeColors.CSub, BackColor = ThemeColors.CCard };
             left.Free(note, ThemeColors.S(34));
@@ -1161,8 +1161,9 @@ public class Program {
             Watcher.SetWatcherRun(wantWatcher);
             if (wantWatcher) Watcher.StartWatcher();
 
-            // Reload Explorer only when a change needs it; restart it when the user chose to.
-            if (refresh || restartNow) {
+            // Reload Explorer when a change needs it or a restart was asked for; restart it when
+            // the user chose to.
+            if (refresh || needRestart) {
                 // A failed reload or restart is logged and the rest of the apply goes on.
                 try { ShellHelper.RefreshExplorer(restartNow); }
                 catch (Exception ex) { ShellHelper.LogErr("Refreshing Explorer", ex); }

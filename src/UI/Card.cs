@@ -288,9 +288,9 @@ namespace ValmeLia.UI
             Font glyphFont = ValmeLia.Core.ThemeColors.IconFont(11.5f);
             TextRenderer.DrawText(g, glyph, glyphFont, ir, ic, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
-            TextRenderer.DrawText(g, title, titleFont, new Rectangle(ValmeLia.Core.ThemeColors.S(66d), ValmeLia.Core.ThemeColors.S(14d), Width - ValmeLia.Core.ThemeColors.S(82d), ValmeLia.Core.ThemeColors.S(22d)), ValmeLia.Core.ThemeColors.CText, TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, title, titleFont, new Rectangle(ValmeLia.Core.ThemeColors.S(66d), ValmeLia.Core.ThemeColors.S(14d), Width - ValmeLia.Core.ThemeColors.S(82d), ValmeLia.Core.ThemeColors.S(22d)), ValmeLia.Core.ThemeColors.CText, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
             if (!String.IsNullOrEmpty(subtitle))
-                TextRenderer.DrawText(g, subtitle, subtitleFont, new Rectangle(ValmeLia.Core.ThemeColors.S(66d), ValmeLia.Core.ThemeColors.S(37d), Width - ValmeLia.Core.ThemeColors.S(82d), ValmeLia.Core.ThemeColors.S(18d)), ValmeLia.Core.ThemeColors.CSub, TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, subtitle, subtitleFont, new Rectangle(ValmeLia.Core.ThemeColors.S(66d), ValmeLia.Core.ThemeColors.S(37d), Width - ValmeLia.Core.ThemeColors.S(82d), ValmeLia.Core.ThemeColors.S(18d)), ValmeLia.Core.ThemeColors.CSub, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
 
             using (Pen rule = new Pen(ValmeLia.Core.ThemeColors.Tint(ValmeLia.Core.ThemeColors.CBorder, 200)))
             {

@@ -92,14 +92,18 @@ public class CommandLineTests
     }
 
     [Fact]
-    public void HeadlessFlagsOnlyTurnTheirSideOn()
+    public void HeadlessFlagsTurnTheOtherSideOfTheirPairOff()
     {
         using (Desktop desktop = Desktop.New())
         {
-            desktop.Run("/e10 /x");
+            desktop.Run("/e10 /c10 /x");
             Assert.True(desktop.KeyExists(Ribbon));
-            // From the ribbon state /e11 leaves both sides on, and the ribbon side wins.
+            Assert.True(desktop.KeyExists(ClassicMenu));
             desktop.Run("/e11 /x");
+            Assert.False(desktop.KeyExists(Ribbon));
+            Assert.True(desktop.KeyExists(ClassicMenu));
+            // The last flag of a pair wins.
+            desktop.Run("/c11 /e11 /e10 /x");
             Assert.True(desktop.KeyExists(Ribbon));
             Assert.False(desktop.KeyExists(ClassicMenu));
             Assert.Equal(string.Empty, desktop.StateFile("broadcasts"));
