@@ -72,7 +72,7 @@ namespace ValmeLia.UI
             int knobY = (Height - knobSize) / 2;
             using (SolidBrush brush = new SolidBrush(ThemeColors.Dim(isOn ? Color.White : ThemeColors.CKnobOff, Enabled))) g.FillEllipse(brush, knobX, knobY, knobSize, knobSize);
             // The dotted ring is drawn only while the switch has focus and is enabled.
-            if (Focused && Enabled) using (Pen pen = new Pen(ThemeColors.Tint(ThemeColors.CSub, 160))) { pen.DashStyle = DashStyle.Dot; g.DrawPath(pen, ThemeColors.RoundRect(new Rectangle(-1, -1, Width + 1, Height + 1), Height / 2)); }
+            if (Focused && Enabled) using (Pen pen = new Pen(ThemeColors.Tint(ThemeColors.CSub, 160))) using (GraphicsPath ring = ThemeColors.RoundRect(new Rectangle(-1, -1, Width + 1, Height + 1), Height / 2)) { pen.DashStyle = DashStyle.Dot; g.DrawPath(pen, ring); }
         }
     }
 }
