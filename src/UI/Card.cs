@@ -20,10 +20,10 @@ namespace ValmeLia.UI
     /// <summary>Fluent settings card: a rounded surface with a glyph title row and divided rows.</summary>
     public class CardPanel : Panel
     {
-        private static readonly Font titleFont = ValmeLia.Core.ThemeColors.F("Segoe UI Semibold", 11.0f, FontStyle.Regular);
-        private static readonly Font subtitleFont = ValmeLia.Core.ThemeColors.F("Segoe UI", 8.25f, FontStyle.Regular);
-        private static readonly Font rowTitleFont = ValmeLia.Core.ThemeColors.F("Segoe UI Semibold", 9.25f, FontStyle.Regular);
-        private static readonly Font descFont = ValmeLia.Core.ThemeColors.F("Segoe UI", 8.25f, FontStyle.Regular);
+        private static readonly Font titleFont = ThemeColors.F("Segoe UI Semibold", 11.0f, FontStyle.Regular);
+        private static readonly Font subtitleFont = ThemeColors.F("Segoe UI", 8.25f, FontStyle.Regular);
+        private static readonly Font rowTitleFont = ThemeColors.F("Segoe UI Semibold", 9.25f, FontStyle.Regular);
+        private static readonly Font descFont = ThemeColors.F("Segoe UI", 8.25f, FontStyle.Regular);
 
         private readonly string glyph;
         private readonly string title;
@@ -79,13 +79,13 @@ namespace ValmeLia.UI
             this.iconColor = iconColor;
             // Colour values are compared once here. A card made with the theme accent reads Accent
             // again on every paint, while any other colour is used exactly as given.
-            this.useThemeAccent = iconColor.ToArgb() == ValmeLia.Core.ThemeColors.Accent.ToArgb();
+            this.useThemeAccent = iconColor.ToArgb() == ThemeColors.Accent.ToArgb();
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            BackColor = ValmeLia.Core.ThemeColors.CCard;
-            Width = ValmeLia.Core.ThemeColors.S(widthPx);
-            currentY = ValmeLia.Core.ThemeColors.S(68d); // header band: icon + title + subtitle + rule
+            BackColor = ThemeColors.CCard;
+            Width = ThemeColors.S(widthPx);
+            currentY = ThemeColors.S(68); // header band: icon + title + subtitle + rule
             // An empty card is the header plus S(10), while the add methods pad with S(8).
-            Height = currentY + ValmeLia.Core.ThemeColors.S(10d);
+            Height = currentY + ThemeColors.S(10);
         }
 
         public event EventHandler ContentHeightChanged;
@@ -93,14 +93,14 @@ namespace ValmeLia.UI
         /// <summary>
         /// Reported height: the cursor plus S(8) of bottom padding.
         /// </summary>
-        public int ContentHeight { get { return currentY + ValmeLia.Core.ThemeColors.S(8d); } }
+        public int ContentHeight { get { return currentY + ThemeColors.S(8); } }
 
         private int MeasureDescHeight(string text, int width)
         {
             // Null or empty text takes no space. Width is floored at 10, height is bounded by the
             // 4000 limit of the measuring box, and S(3) is added below the wrapped text.
             if (String.IsNullOrEmpty(text)) return 0;
-            return TextRenderer.MeasureText(text, descFont, new Size(Math.Max(10, width), 4000), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height + ValmeLia.Core.ThemeColors.S(3d);
+            return TextRenderer.MeasureText(text, descFont, new Size(Math.Max(10, width), 4000), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height + ThemeColors.S(3);
         }
 
         /// <summary>Label/description on the left, one control docked to the right.</summary>
@@ -109,47 +109,47 @@ namespace ValmeLia.UI
             bool hasDesc = !String.IsNullOrEmpty(desc);
             // Text width is the card width minus S(32) of side margins, the right control's width
             // and an S(16) gap; right must not be null because its Width is read here.
-            int descW = Width - ValmeLia.Core.ThemeColors.S(32d) - right.Width - ValmeLia.Core.ThemeColors.S(16d);
-            int descH = hasDesc ? MeasureDescHeight(desc, descW - ValmeLia.Core.ThemeColors.S(2d)) : 0;
+            int descW = Width - ThemeColors.S(32) - right.Width - ThemeColors.S(16);
+            int descH = hasDesc ? MeasureDescHeight(desc, descW - ThemeColors.S(2)) : 0;
             // Row height is top pad S(10), title S(20), an optional description with an S(2) gap,
             // an optional below control with an S(8) gap, and bottom pad S(12), never less than
             // S(48). A row with a 30 px description and no below control is
             // S(10)+S(20)+S(2)+30+S(12), or S(48) if that is larger.
-            int rowH = Math.Max(ValmeLia.Core.ThemeColors.S(48d), ValmeLia.Core.ThemeColors.S(10d) + ValmeLia.Core.ThemeColors.S(20d) + (hasDesc ? ValmeLia.Core.ThemeColors.S(2d) + descH : 0) + (below != null ? ValmeLia.Core.ThemeColors.S(8d) + below.Height : 0) + ValmeLia.Core.ThemeColors.S(12d));
+            int rowH = Math.Max(ThemeColors.S(48), ThemeColors.S(10) + ThemeColors.S(20) + (hasDesc ? ThemeColors.S(2) + descH : 0) + (below != null ? ThemeColors.S(8) + below.Height : 0) + ThemeColors.S(12));
             int ry = currentY;
             // A divider goes at the top edge of every item except the card's first.
             if (rowCount > 0) dividers.Add(ry);
             rowCount++;
             // A bare title is centred vertically in the row; with a description or below control
             // it sits S(10) from the top so that content can follow it.
-            int titleY = (!hasDesc && below == null) ? currentY + (rowH - ValmeLia.Core.ThemeColors.S(20d)) / 2 : currentY + ValmeLia.Core.ThemeColors.S(10d);
+            int titleY = (!hasDesc && below == null) ? currentY + (rowH - ThemeColors.S(20)) / 2 : currentY + ThemeColors.S(10);
             CardRowInfo row = new CardRowInfo();
             row.Title = text;
             row.Desc = desc;
-            row.TitleRect = new Rectangle(ValmeLia.Core.ThemeColors.S(16d), titleY, descW, ValmeLia.Core.ThemeColors.S(20d));
-            row.DescRect = hasDesc ? new Rectangle(ValmeLia.Core.ThemeColors.S(16d), titleY + ValmeLia.Core.ThemeColors.S(22d), descW, descH) : Rectangle.Empty;
+            row.TitleRect = new Rectangle(ThemeColors.S(16), titleY, descW, ThemeColors.S(20));
+            row.DescRect = hasDesc ? new Rectangle(ThemeColors.S(16), titleY + ThemeColors.S(22), descW, descH) : Rectangle.Empty;
             row.DividerY = ry;
             rows.Add(row);
             if (below != null)
             {
-                below.BackColor = ValmeLia.Core.ThemeColors.CCard;
-                below.Left = ValmeLia.Core.ThemeColors.S(16d);
+                below.BackColor = ThemeColors.CCard;
+                below.Left = ThemeColors.S(16);
                 // The below control sits under the description with S(6) of spacing, or S(22)
                 // under the title top when there is no description.
-                below.Top = titleY + ValmeLia.Core.ThemeColors.S(22d) + (hasDesc ? descH + ValmeLia.Core.ThemeColors.S(6d) : 0);
+                below.Top = titleY + ThemeColors.S(22) + (hasDesc ? descH + ThemeColors.S(6) : 0);
                 Controls.Add(below);
             }
-            right.BackColor = ValmeLia.Core.ThemeColors.CCard;
+            right.BackColor = ThemeColors.CCard;
             // The right control is anchored S(16) from the right edge at add time and is not moved
             // if the card resizes later.
-            right.Left = Width - ValmeLia.Core.ThemeColors.S(16d) - right.Width;
+            right.Left = Width - ThemeColors.S(16) - right.Width;
             if (hasDesc || below != null)
-                right.Top = titleY + (ValmeLia.Core.ThemeColors.S(20d) - right.Height) / 2; // align to the label row, below the description
+                right.Top = titleY + (ThemeColors.S(20) - right.Height) / 2; // align to the label row, below the description
             else
                 right.Top = currentY + (rowH - right.Height) / 2;
             Controls.Add(right);
             currentY += rowH;
-            Height = currentY + ValmeLia.Core.ThemeColors.S(8d);
+            Height = currentY + ThemeColors.S(8);
         }
 
         public void AddOptionalStatus(Control status)
@@ -158,13 +158,13 @@ namespace ValmeLia.UI
             // one.
             if (status == null || optionalStatus != null) throw new InvalidOperationException("Only one optional status can be attached to a card.");
             optionalStatus = status;
-            optionalStatusExtra = ValmeLia.Core.ThemeColors.S(8d) + status.Height;
+            optionalStatusExtra = ThemeColors.S(8) + status.Height;
             optionalStatusVisible = false;
-            status.BackColor = ValmeLia.Core.ThemeColors.CCard;
-            status.Left = ValmeLia.Core.ThemeColors.S(16d);
+            status.BackColor = ThemeColors.CCard;
+            status.Left = ThemeColors.S(16);
             // Placed at the cursor as it stands at attach time, raised by S(6) and hidden; it
             // takes no space until SetOptionalStatusVisible(true) is called.
-            status.Top = currentY - ValmeLia.Core.ThemeColors.S(6d);
+            status.Top = currentY - ThemeColors.S(6);
             status.Visible = false;
             Controls.Add(status);
         }
@@ -190,15 +190,15 @@ namespace ValmeLia.UI
         {
             // The note is measured against the width minus S(34) but drawn into the width minus
             // S(32).
-            int noteW = Width - ValmeLia.Core.ThemeColors.S(34d);
+            int noteW = Width - ThemeColors.S(34);
             int noteH = MeasureDescHeight(text, noteW);
             NoteInfo n = new NoteInfo();
             n.Text = text;
             // The note starts S(4) above the cursor, so it sits closer to the content before it.
-            n.Rect = new Rectangle(ValmeLia.Core.ThemeColors.S(16d), currentY - ValmeLia.Core.ThemeColors.S(4d), Width - ValmeLia.Core.ThemeColors.S(32d), noteH);
+            n.Rect = new Rectangle(ThemeColors.S(16), currentY - ThemeColors.S(4), Width - ThemeColors.S(32), noteH);
             notes.Add(n);
-            currentY += noteH + ValmeLia.Core.ThemeColors.S(6d);
-            Height = currentY + ValmeLia.Core.ThemeColors.S(8d);
+            currentY += noteH + ThemeColors.S(6);
+            Height = currentY + ThemeColors.S(8);
         }
 
         /// <summary>Optional sub-heading + full-width control, used inside the About card.</summary>
@@ -207,7 +207,7 @@ namespace ValmeLia.UI
             int ry = currentY;
             if (rowCount > 0) dividers.Add(ry);
             rowCount++; // participates in the divider band like Row()/Free() do
-            int hh = ValmeLia.Core.ThemeColors.S(22d);
+            int hh = ThemeColors.S(22);
             // Without a title the control starts at the cursor, with no space reserved for a
             // heading.
             if (!String.IsNullOrEmpty(sectionTitle))
@@ -217,22 +217,22 @@ namespace ValmeLia.UI
                 hdr.Desc = null;
                 // The heading reuses the row record with no description, so it is painted in the
                 // row title font.
-                hdr.TitleRect = new Rectangle(ValmeLia.Core.ThemeColors.S(16d), currentY + ValmeLia.Core.ThemeColors.S(8d), Width - ValmeLia.Core.ThemeColors.S(32d), hh);
+                hdr.TitleRect = new Rectangle(ThemeColors.S(16), currentY + ThemeColors.S(8), Width - ThemeColors.S(32), hh);
                 hdr.DescRect = Rectangle.Empty;
                 hdr.DividerY = ry;
                 rows.Add(hdr);
-                currentY += hh + ValmeLia.Core.ThemeColors.S(10d);
+                currentY += hh + ThemeColors.S(10);
             }
-            control.BackColor = ValmeLia.Core.ThemeColors.CCard;
-            control.Left = ValmeLia.Core.ThemeColors.S(16d);
+            control.BackColor = ThemeColors.CCard;
+            control.Left = ThemeColors.S(16);
             control.Top = currentY;
-            control.Width = Width - ValmeLia.Core.ThemeColors.S(32d);
+            control.Width = Width - ThemeColors.S(32);
             // heightPx is applied unscaled, unlike the S(...) values around it; the control's
             // Width is forced to the card's inner width.
             control.Height = heightPx;
             Controls.Add(control);
-            currentY += heightPx + ValmeLia.Core.ThemeColors.S(8d);
-            Height = currentY + ValmeLia.Core.ThemeColors.S(8d);
+            currentY += heightPx + ThemeColors.S(8);
+            Height = currentY + ThemeColors.S(8);
         }
 
         /// <summary>Edge-to-edge-ish control in the card body; no trailing divider or extra padding.</summary>
@@ -240,16 +240,16 @@ namespace ValmeLia.UI
         {
             if (rowCount > 0) dividers.Add(currentY);
             rowCount++;
-            c.BackColor = ValmeLia.Core.ThemeColors.CCard;
-            c.Left = ValmeLia.Core.ThemeColors.S(16d);
+            c.BackColor = ThemeColors.CCard;
+            c.Left = ThemeColors.S(16);
             // Placed S(10) below the cursor, and the cursor is then advanced by heightPx + S(20),
             // which leaves S(10) above and below the control.
-            c.Top = currentY + ValmeLia.Core.ThemeColors.S(10d);
-            c.Width = Width - ValmeLia.Core.ThemeColors.S(32d);
+            c.Top = currentY + ThemeColors.S(10);
+            c.Width = Width - ThemeColors.S(32);
             c.Height = heightPx;
             Controls.Add(c);
-            currentY += heightPx + ValmeLia.Core.ThemeColors.S(20d);
-            Height = currentY + ValmeLia.Core.ThemeColors.S(8d);
+            currentY += heightPx + ThemeColors.S(20);
+            Height = currentY + ThemeColors.S(8);
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -258,58 +258,58 @@ namespace ValmeLia.UI
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // The gradient path needs a parent and at least four body colours. Otherwise the
             // background is cleared to the first body colour or, if there is none, to BackColor.
-            if (Parent != null && ValmeLia.Core.ThemeColors.CBody != null && ValmeLia.Core.ThemeColors.CBody.Length >= 4)
+            if (Parent != null && ThemeColors.CBody != null && ThemeColors.CBody.Length >= 4)
             {
                 // neutral paint-through: body gradient aligned to the parent, card surface on top
                 Rectangle pr = new Rectangle(-Left, -Top, Parent.ClientSize.Width, Parent.ClientSize.Height);
                 // The rectangle is the parent's client area offset by this card's position, so the
                 // gradient lines up with one spanning the whole parent.
-                ValmeLia.Core.ThemeColors.FillSoftGradient(g, pr, ValmeLia.Core.ThemeColors.CBody, 35f);
+                ThemeColors.FillSoftGradient(g, pr, ThemeColors.CBody, 35f);
             }
             else
-                g.Clear((ValmeLia.Core.ThemeColors.CBody != null && ValmeLia.Core.ThemeColors.CBody.Length > 0) ? ValmeLia.Core.ThemeColors.CBody[0] : BackColor);
+                g.Clear((ThemeColors.CBody != null && ThemeColors.CBody.Length > 0) ? ThemeColors.CBody[0] : BackColor);
             // Width - 1 and Height - 1 keep the border pen inside the client area.
-            using (GraphicsPath p = ValmeLia.Core.ThemeColors.RoundRect(new Rectangle(0, 0, Width - 1, Height - 1), ValmeLia.Core.ThemeColors.S(14d)))
+            using (GraphicsPath p = ThemeColors.RoundRect(new Rectangle(0, 0, Width - 1, Height - 1), ThemeColors.S(14)))
             {
-                using (SolidBrush b = new SolidBrush(ValmeLia.Core.ThemeColors.CCard))
+                using (SolidBrush b = new SolidBrush(ThemeColors.CCard))
                     g.FillPath(b, p);
-                using (Pen pen = new Pen(ValmeLia.Core.ThemeColors.CCardBorder))
+                using (Pen pen = new Pen(ThemeColors.CCardBorder))
                     g.DrawPath(pen, p);
             }
 
             // The icon circle is an S(38) square at (S(16), S(15)) inside the S(68) header band;
             // the title and subtitle start at S(66), to its right.
-            Rectangle ir = new Rectangle(ValmeLia.Core.ThemeColors.S(16d), ValmeLia.Core.ThemeColors.S(15d), ValmeLia.Core.ThemeColors.S(38d), ValmeLia.Core.ThemeColors.S(38d));
-            Color ic = useThemeAccent ? ValmeLia.Core.ThemeColors.Accent : iconColor;
-            using (SolidBrush b = new SolidBrush(ValmeLia.Core.ThemeColors.Tint(ic, ValmeLia.Core.ThemeColors.Dark ? 38 : 30)))
+            Rectangle ir = new Rectangle(ThemeColors.S(16), ThemeColors.S(15), ThemeColors.S(38), ThemeColors.S(38));
+            Color ic = useThemeAccent ? ThemeColors.Accent : iconColor;
+            using (SolidBrush b = new SolidBrush(ThemeColors.Tint(ic, ThemeColors.Dark ? 38 : 30)))
                 g.FillEllipse(b, ir);
-            using (Pen pen = new Pen(ValmeLia.Core.ThemeColors.Tint(ic, 70)))
+            using (Pen pen = new Pen(ThemeColors.Tint(ic, 70)))
                 g.DrawEllipse(pen, ir);
-            Font glyphFont = ValmeLia.Core.ThemeColors.IconFont(11.5f);
+            Font glyphFont = ThemeColors.IconFont(11.5f);
             TextRenderer.DrawText(g, glyph, glyphFont, ir, ic, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
-            TextRenderer.DrawText(g, title, titleFont, new Rectangle(ValmeLia.Core.ThemeColors.S(66d), ValmeLia.Core.ThemeColors.S(14d), Width - ValmeLia.Core.ThemeColors.S(82d), ValmeLia.Core.ThemeColors.S(22d)), ValmeLia.Core.ThemeColors.CText, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, title, titleFont, new Rectangle(ThemeColors.S(66), ThemeColors.S(14), Width - ThemeColors.S(82), ThemeColors.S(22)), ThemeColors.CText, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
             if (!String.IsNullOrEmpty(subtitle))
-                TextRenderer.DrawText(g, subtitle, subtitleFont, new Rectangle(ValmeLia.Core.ThemeColors.S(66d), ValmeLia.Core.ThemeColors.S(37d), Width - ValmeLia.Core.ThemeColors.S(82d), ValmeLia.Core.ThemeColors.S(18d)), ValmeLia.Core.ThemeColors.CSub, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, subtitle, subtitleFont, new Rectangle(ThemeColors.S(66), ThemeColors.S(37), Width - ThemeColors.S(82), ThemeColors.S(18)), ThemeColors.CSub, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
 
-            using (Pen rule = new Pen(ValmeLia.Core.ThemeColors.Tint(ValmeLia.Core.ThemeColors.CBorder, 200)))
+            using (Pen rule = new Pen(ThemeColors.Tint(ThemeColors.CBorder, 200)))
             {
                 // The header rule is at S(67), one pixel above where the first item starts.
-                g.DrawLine(rule, ValmeLia.Core.ThemeColors.S(16d), ValmeLia.Core.ThemeColors.S(67d), Width - ValmeLia.Core.ThemeColors.S(16d), ValmeLia.Core.ThemeColors.S(67d));
+                g.DrawLine(rule, ThemeColors.S(16), ThemeColors.S(67), Width - ThemeColors.S(16), ThemeColors.S(67));
                 foreach (int y in dividers)
-                    g.DrawLine(rule, ValmeLia.Core.ThemeColors.S(16d), y, Width - ValmeLia.Core.ThemeColors.S(16d), y);
+                    g.DrawLine(rule, ThemeColors.S(16), y, Width - ThemeColors.S(16), y);
             }
 
             // Rows and notes are drawn at the positions recorded when they were added; NoPrefix
             // shows an ampersand literally.
             foreach (CardRowInfo row in rows)
             {
-                TextRenderer.DrawText(g, row.Title, rowTitleFont, row.TitleRect, ValmeLia.Core.ThemeColors.CText, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, row.Title, rowTitleFont, row.TitleRect, ThemeColors.CText, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
                 if (!String.IsNullOrEmpty(row.Desc))
-                    TextRenderer.DrawText(g, row.Desc, descFont, row.DescRect, ValmeLia.Core.ThemeColors.CSub, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, row.Desc, descFont, row.DescRect, ThemeColors.CSub, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
             }
             foreach (NoteInfo n in notes)
-                TextRenderer.DrawText(g, n.Text, descFont, n.Rect, ValmeLia.Core.ThemeColors.CSub, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, n.Text, descFont, n.Rect, ThemeColors.CSub, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
         }
     }
 
@@ -338,9 +338,9 @@ namespace ValmeLia.UI
             public Control Extra;   // optional, laid out to the left of Right
         }
 
-        private static readonly Font glyphFont = ValmeLia.Core.ThemeColors.IconFont(9.5f);
-        private static readonly Font headingFont = ValmeLia.Core.ThemeColors.F("Segoe UI Semibold", 9.25f, FontStyle.Regular);
-        private static readonly Font labelFont = ValmeLia.Core.ThemeColors.F("Segoe UI Semibold", 9.25f, FontStyle.Regular);
+        private static readonly Font glyphFont = ThemeColors.IconFont(9.5f);
+        private static readonly Font headingFont = ThemeColors.F("Segoe UI Semibold", 9.25f, FontStyle.Regular);
+        private static readonly Font labelFont = ThemeColors.F("Segoe UI Semibold", 9.25f, FontStyle.Regular);
 
         private readonly string glyph;
         private readonly string heading;
@@ -353,10 +353,10 @@ namespace ValmeLia.UI
             this.glyph = glyph;
             this.heading = heading;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            BackColor = ValmeLia.Core.ThemeColors.CCard;
-            Width = ValmeLia.Core.ThemeColors.S(widthPx);
+            BackColor = ThemeColors.CCard;
+            Width = ThemeColors.S(widthPx);
             // The header band is S(40); tiles start there, so an empty column is only the header.
-            currentY = ValmeLia.Core.ThemeColors.S(40d);
+            currentY = ThemeColors.S(40);
             Height = currentY;
         }
 
@@ -366,7 +366,7 @@ namespace ValmeLia.UI
             // The button is positioned here and again on every size change, which keeps it S(2)
             // from the right edge.
             headerButton = button;
-            button.BackColor = ValmeLia.Core.ThemeColors.CCard;
+            button.BackColor = ThemeColors.CCard;
             PositionHeaderButton();
             Controls.Add(button);
             Invalidate();
@@ -375,8 +375,8 @@ namespace ValmeLia.UI
         private void PositionHeaderButton()
         {
             if (headerButton == null) return;
-            headerButton.Left = Width - headerButton.Width - ValmeLia.Core.ThemeColors.S(2d);
-            headerButton.Top = ValmeLia.Core.ThemeColors.S(3d);
+            headerButton.Left = Width - headerButton.Width - ThemeColors.S(2);
+            headerButton.Top = ThemeColors.S(3);
         }
 
         protected override void OnSizeChanged(EventArgs e)
@@ -400,12 +400,12 @@ namespace ValmeLia.UI
             tiles.Add(t);
 
             // Child controls take the tile colour so they blend with the tile painted behind them.
-            right.BackColor = ValmeLia.Core.ThemeColors.CTile;
+            right.BackColor = ThemeColors.CTile;
             Controls.Add(right);
 
             if (extra != null)
             {
-                extra.BackColor = ValmeLia.Core.ThemeColors.CTile;
+                extra.BackColor = ThemeColors.CTile;
                 Controls.Add(extra);
             }
 
@@ -436,29 +436,29 @@ namespace ValmeLia.UI
 
         private void LayoutTiles()
         {
-            int tileH = ValmeLia.Core.ThemeColors.S(46d);
+            int tileH = ThemeColors.S(46);
             // Tile i starts at S(40) + i*(S(46)+S(10)), so the third tile (i = 2) starts at
             // S(40)+2*S(46)+2*S(10).
-            int step = tileH + ValmeLia.Core.ThemeColors.S(10d);
+            int step = tileH + ThemeColors.S(10);
             for (int i = 0; i < tiles.Count; i++)
             {
                 TileInfo t = tiles[i];
-                int ty = ValmeLia.Core.ThemeColors.S(40d) + i * step;
+                int ty = ThemeColors.S(40) + i * step;
                 // Tiles span the full width minus one pixel so that the right edge of the border
                 // path stays visible.
                 t.Rect = new Rectangle(0, ty, Width - 1, tileH);
-                t.Right.Left = t.Rect.Right - ValmeLia.Core.ThemeColors.S(14d) - t.Right.Width;
+                t.Right.Left = t.Rect.Right - ThemeColors.S(14) - t.Right.Width;
                 t.Right.Top = t.Rect.Y + (t.Rect.Height - t.Right.Height) / 2;
                 if (t.Extra != null)
                 {
                     // The extra control sits S(7) left of the right control, and both are centred
                     // vertically in the tile.
-                    t.Extra.Left = t.Right.Left - ValmeLia.Core.ThemeColors.S(7d) - t.Extra.Width;
+                    t.Extra.Left = t.Right.Left - ThemeColors.S(7) - t.Extra.Width;
                     t.Extra.Top = t.Rect.Y + (t.Rect.Height - t.Extra.Height) / 2;
                 }
             }
             // Height includes the S(10) gap after the last tile.
-            currentY = ValmeLia.Core.ThemeColors.S(40d) + tiles.Count * step;
+            currentY = ThemeColors.S(40) + tiles.Count * step;
             Height = currentY;
             Invalidate();
         }
@@ -467,37 +467,37 @@ namespace ValmeLia.UI
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            g.Clear(ValmeLia.Core.ThemeColors.CCard);
+            g.Clear(ThemeColors.CCard);
 
             // header band
-            int headerIconH = ValmeLia.Core.ThemeColors.S(24d);
+            int headerIconH = ThemeColors.S(24);
             // The glyph moves down by S(2) when the heading contains "add" or "order", ignoring
             // case.
-            int headerIconY = (heading.IndexOf("add", StringComparison.OrdinalIgnoreCase) >= 0 || heading.IndexOf("order", StringComparison.OrdinalIgnoreCase) >= 0) ? ValmeLia.Core.ThemeColors.S(2d) : 0;
-            Rectangle gr = new Rectangle(ValmeLia.Core.ThemeColors.S(2d), ValmeLia.Core.ThemeColors.S(5d) + headerIconY, ValmeLia.Core.ThemeColors.S(16d), headerIconH);
+            int headerIconY = (heading.IndexOf("add", StringComparison.OrdinalIgnoreCase) >= 0 || heading.IndexOf("order", StringComparison.OrdinalIgnoreCase) >= 0) ? ThemeColors.S(2) : 0;
+            Rectangle gr = new Rectangle(ThemeColors.S(2), ThemeColors.S(5) + headerIconY, ThemeColors.S(16), headerIconH);
             // Heading width stops S(28) short of the header button's left edge, or fills to S(24)
             // from the right when there is no button. It is floored at 1, so a wide button cannot
             // give a negative width.
-            int doubleW = headerButton == null ? (Width - ValmeLia.Core.ThemeColors.S(24d)) : Math.Max(1, headerButton.Left - ValmeLia.Core.ThemeColors.S(28d));
-            Rectangle hr = new Rectangle(ValmeLia.Core.ThemeColors.S(22d), ValmeLia.Core.ThemeColors.S(5d), doubleW, headerIconH);
-            TextRenderer.DrawText(g, glyph, glyphFont, gr, ValmeLia.Core.ThemeColors.CSub, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-            TextRenderer.DrawText(g, heading, headingFont, hr, ValmeLia.Core.ThemeColors.CText, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            int doubleW = headerButton == null ? (Width - ThemeColors.S(24)) : Math.Max(1, headerButton.Left - ThemeColors.S(28));
+            Rectangle hr = new Rectangle(ThemeColors.S(22), ThemeColors.S(5), doubleW, headerIconH);
+            TextRenderer.DrawText(g, glyph, glyphFont, gr, ThemeColors.CSub, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, heading, headingFont, hr, ThemeColors.CText, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
             // tiles
             foreach (TileInfo t in tiles)
             {
-                using (GraphicsPath p = ValmeLia.Core.ThemeColors.RoundRect(t.Rect, ValmeLia.Core.ThemeColors.S(10d)))
+                using (GraphicsPath p = ThemeColors.RoundRect(t.Rect, ThemeColors.S(10)))
                 {
-                    using (SolidBrush b = new SolidBrush(ValmeLia.Core.ThemeColors.CTile))
+                    using (SolidBrush b = new SolidBrush(ThemeColors.CTile))
                         g.FillPath(b, p);
-                    using (Pen pen = new Pen(ValmeLia.Core.ThemeColors.CTileBorder))
+                    using (Pen pen = new Pen(ThemeColors.CTileBorder))
                         g.DrawPath(pen, p);
                 }
                 // The label is clipped before the leftmost control in the tile and gets an
                 // ellipsis when it is too long.
                 int textRight = (t.Extra != null) ? t.Extra.Left : t.Right.Left;
-                Rectangle tx = new Rectangle(t.Rect.X + ValmeLia.Core.ThemeColors.S(14d), t.Rect.Y + (t.Rect.Height - ValmeLia.Core.ThemeColors.S(20d)) / 2, Math.Max(1, textRight - t.Rect.X - ValmeLia.Core.ThemeColors.S(24d)), ValmeLia.Core.ThemeColors.S(20d));
-                TextRenderer.DrawText(g, t.Text, labelFont, tx, ValmeLia.Core.ThemeColors.CText, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                Rectangle tx = new Rectangle(t.Rect.X + ThemeColors.S(14), t.Rect.Y + (t.Rect.Height - ThemeColors.S(20)) / 2, Math.Max(1, textRight - t.Rect.X - ThemeColors.S(24)), ThemeColors.S(20));
+                TextRenderer.DrawText(g, t.Text, labelFont, tx, ThemeColors.CText, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
         }
     }

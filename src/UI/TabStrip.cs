@@ -35,7 +35,7 @@ namespace ValmeLia.UI
         /// -1 means no tab is under the pointer; the selected tab is never drawn as hovered.
         /// </summary>
         private int hoverIndex = -1;
-        private readonly Font font = ValmeLia.Core.ThemeColors.F("Segoe UI Semibold", 8.75f, FontStyle.Regular);
+        private readonly Font font = ThemeColors.F("Segoe UI Semibold", 8.75f, FontStyle.Regular);
 
         public event EventHandler SelectedChanged;
 
@@ -67,7 +67,7 @@ namespace ValmeLia.UI
             Cursor = Cursors.Hand;
 
             rects = new Rectangle[this.texts.Length];
-            int stripH = ValmeLia.Core.ThemeColors.S(28d);
+            int stripH = ThemeColors.S(28);
             int x = 0;
             for (int i = 0; i < this.texts.Length; i++)
             {
@@ -76,9 +76,9 @@ namespace ValmeLia.UI
                 // separated by S(6), and the gap after the last cell is included in the control
                 // width.
                 int tw = TextRenderer.MeasureText(this.texts[i], font).Width;
-                int cw = ValmeLia.Core.ThemeColors.S(10d) + ValmeLia.Core.ThemeColors.S(18d) + tw + ValmeLia.Core.ThemeColors.S(12d);
+                int cw = ThemeColors.S(10) + ThemeColors.S(18) + tw + ThemeColors.S(12);
                 rects[i] = new Rectangle(x, 0, cw, stripH);
-                x += cw + ValmeLia.Core.ThemeColors.S(6d);
+                x += cw + ThemeColors.S(6);
             }
             Size = new Size(x, stripH);
         }
@@ -128,35 +128,35 @@ namespace ValmeLia.UI
                 if (sel)
                 {
                     // A corner radius of half the height makes both ends fully round.
-                    using (GraphicsPath p = ValmeLia.Core.ThemeColors.RoundRect(r, r.Height / 2))
-                    using (SolidBrush b = new SolidBrush(ValmeLia.Core.ThemeColors.Accent))
+                    using (GraphicsPath p = ThemeColors.RoundRect(r, r.Height / 2))
+                    using (SolidBrush b = new SolidBrush(ThemeColors.Accent))
                         g.FillPath(b, p);
                 }
                 else if (hot)
                 {
                     // The hover fill is CText tinted with a small alpha value, which is higher in
                     // dark mode.
-                    int a = ValmeLia.Core.ThemeColors.Dark ? 18 : 10;
-                    using (GraphicsPath p = ValmeLia.Core.ThemeColors.RoundRect(r, r.Height / 2))
-                    using (SolidBrush b = new SolidBrush(ValmeLia.Core.ThemeColors.Tint(ValmeLia.Core.ThemeColors.CText, a)))
+                    int a = ThemeColors.Dark ? 18 : 10;
+                    using (GraphicsPath p = ThemeColors.RoundRect(r, r.Height / 2))
+                    using (SolidBrush b = new SolidBrush(ThemeColors.Tint(ThemeColors.CText, a)))
                         g.FillPath(b, p);
                 }
 
                 // White text sits on the accent pill; a hovered tab uses the main text colour and
                 // idle tabs use the secondary colour.
-                Color ink = sel ? Color.White : (hot ? ValmeLia.Core.ThemeColors.CText : ValmeLia.Core.ThemeColors.CSub);
+                Color ink = sel ? Color.White : (hot ? ThemeColors.CText : ThemeColors.CSub);
 
-                Font icon = ValmeLia.Core.ThemeColors.IconFont(9.0f);
-                int gx = r.X + ValmeLia.Core.ThemeColors.S(10d);
-                int gy = r.Y + (r.Height - ValmeLia.Core.ThemeColors.S(14d)) / 2;
+                Font icon = ThemeColors.IconFont(9.0f);
+                int gx = r.X + ThemeColors.S(10);
+                int gy = r.Y + (r.Height - ThemeColors.S(14)) / 2;
                 // Tabs beyond the end of the glyph array are drawn without a glyph.
                 string glyphText = i < glyphs.Length ? glyphs[i] : null;
                 TextRenderer.DrawText(g, glyphText, icon, new Point(gx, gy), ink, TextFormatFlags.NoPadding);
 
                 // Text starts after the same S(10)+S(18) offset used in the width calculation,
                 // which keeps the measured label inside its cell.
-                int tx = r.X + ValmeLia.Core.ThemeColors.S(10d) + ValmeLia.Core.ThemeColors.S(18d);
-                int ty = r.Y + (r.Height - ValmeLia.Core.ThemeColors.S(16d)) / 2;
+                int tx = r.X + ThemeColors.S(10) + ThemeColors.S(18);
+                int ty = r.Y + (r.Height - ThemeColors.S(16)) / 2;
                 TextRenderer.DrawText(g, texts[i], font, new Point(tx, ty), ink, TextFormatFlags.NoPadding);
             }
         }
