@@ -457,7 +457,7 @@ namespace ValmeLia.Core
             try
             {
                 // With a null default, a missing key or missing value both come back as null here.
-                object v = Microsoft.Win32.Registry.GetValue(Key, Name, null);
+                object v = Registry.GetValue(Key, Name, null);
                 // Any stored integer other than OnVal reads as off, so with OnVal 1 a stored 2
                 // gives false. Non-integer values fall through to DefaultOn.
                 if (v is int) return (int)v == OnVal;
@@ -470,33 +470,26 @@ namespace ValmeLia.Core
         public void Write(bool on)
         {
             if (WriteFn != null) { WriteFn(on); return; }
-            // Unlike Read, failures here are rethrown to the caller.
-            try
+            // Unlike Read, failures here reach the caller.
+            if (on)
+                Registry.SetValue(Key, Name, OnVal, RegistryValueKind.DWord);
+            else if (OffVal == -1)
             {
-                if (on)
-                    Microsoft.Win32.Registry.SetValue(Key, Name, OnVal,
-                        Microsoft.Win32.RegistryValueKind.DWord);
-                else if (OffVal == -1)
+                // An OffVal of −1 means turning off deletes the value rather than writing one.
+                // This is done only for paths under HKEY_CURRENT_USER.
+                if (Key.StartsWith("HKEY_CURRENT_USER\\", StringComparison.OrdinalIgnoreCase))
                 {
-                    // An OffVal of −1 means turning off deletes the value rather than writing one.
-                    // This is done only for paths under HKEY_CURRENT_USER.
-                    if (Key.StartsWith("HKEY_CURRENT_USER\\", StringComparison.OrdinalIgnoreCase))
+                    string sub = Key.Substring("HKEY_CURRENT_USER\\".Length);
+                    using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(sub, true))
                     {
-                        string sub = Key.Substring("HKEY_CURRENT_USER\\".Length);
-                        using (Microsoft.Win32.RegistryKey rk =
-                            Microsoft.Win32.Registry.CurrentUser.OpenSubKey(sub, true))
-                        {
-                            // A missing subkey is skipped, and passing false makes DeleteValue not
-                            // throw when the value is already absent.
-                            if (rk != null) rk.DeleteValue(Name, false);
-                        }
+                        // A missing subkey is skipped, and passing false makes DeleteValue not
+                        // throw when the value is already absent.
+                        if (rk != null) rk.DeleteValue(Name, false);
                     }
                 }
-                else
-                    Microsoft.Win32.Registry.SetValue(Key, Name, OffVal,
-                        Microsoft.Win32.RegistryValueKind.DWord);
             }
-            catch { throw; }
+            else
+                Registry.SetValue(Key, Name, OffVal, RegistryValueKind.DWord);
         }
     }
     /// <summary>
