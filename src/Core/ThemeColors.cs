@@ -432,24 +432,24 @@ namespace ValmeLia.Core
         // replace the Key/Name registry round-trip.
         public Func<bool> ReadFn { get; set; }
         public Action<bool> WriteFn { get; set; }
-        public RegOpt(string text, string key, string name, int onVal, int offVal, int def, bool restartNeeded)
+        public RegOpt(string text, string key, string name, int onVal, int offVal, int def, bool needsRefresh)
         {
             Text = text; Key = key; Name = name; OnVal = onVal; OffVal = offVal; Def = def;
             // Key must be a full root-prefixed path, the form Registry.GetValue and SetValue take.
             // Only NeedsRefresh comes from the constructor, and OffNeedsRefresh and
             // RequiresExplorerRestart start false.
-            NeedsRefresh = restartNeeded;
+            NeedsRefresh = needsRefresh;
             // DefaultOn is true when the default registry value is the
             // ON target. This distinguishes between "feature is enabled"
             // (removing a policy restriction) and "feature is disabled"
             // (adding a policy restriction).
             DefaultOn = (def == onVal);
         }
-        public static RegOpt Custom(string text, Func<bool> read, Action<bool> write, bool restartNeeded)
+        public static RegOpt Custom(string text, Func<bool> read, Action<bool> write, bool needsRefresh)
         {
             // Key and Name are null, and with on 1 and default 0, DefaultOn is false. Read and
             // Write never touch the registry because the delegates take over.
-            return new RegOpt(text, null, null, 1, 0, 0, restartNeeded) { ReadFn = read, WriteFn = write };
+            return new RegOpt(text, null, null, 1, 0, 0, needsRefresh) { ReadFn = read, WriteFn = write };
         }
         public bool Read()
         {
