@@ -90,10 +90,10 @@ public class Program {
         // Headless mode starts from the current state. Each style pair is written as one value and
         // its inverse, for example initEx10 = true gives ex10 = true, ex11 = false. A flag turns
         // its own side on and the other side of its pair off, so the last flag of a pair wins.
-        bool initEx10, initEx11;
-        ShellHelper.ReadStyleState(out initEx10, out initEx11);
+        bool initEx10, initMc10;
+        ShellHelper.ReadStyleState(out initEx10, out initMc10);
         bool ex10 = initEx10, ex11 = !initEx10;
-        bool mc10 = initEx11, mc11 = !initEx11;
+        bool mc10 = initMc10, mc11 = !initMc10;
         bool refresh = true, refreshExplicit = false;
 
         // Flags are matched case-insensitively, and unknown arguments are ignored; "/x" clears
@@ -700,7 +700,7 @@ public class Program {
             // Must be called after PlaceRow, because the starting height and cards[0].Top are the
             // row's settled height and position.
             int previousHeight = cards[0].Height;
-            EventHandler rows = delegate {
+            EventHandler resizeRow = delegate {
                 int target = 0;
                 foreach (Card card in cards) target = Math.Max(target, card.ContentHeight);
                 int delta = target - previousHeight;
@@ -720,7 +720,7 @@ public class Program {
             };
             // One handler serves every card in the row, so a content change in either card resizes
             // the whole row.
-            foreach (Card card in cards) card.ContentHeightChanged += rows;
+            foreach (Card card in cards) card.ContentHeightChanged += resizeRow;
         }
 
         /// <summary>A compact colored status line that only appears when a stored result exists.

@@ -53,10 +53,10 @@ namespace ValmeLia.Core
         {
             BitConverter.GetBytes(height).CopyTo(buf, offset);
             BitConverter.GetBytes(0).CopyTo(buf, offset + 4); // lfWidth
-            byte[] fn = new byte[64];
-            byte[] fi = System.Text.Encoding.Unicode.GetBytes(face.Length <= 31 ? face : face.Substring(0, 31));
-            Array.Copy(fi, fn, fi.Length);
-            Array.Copy(fn, 0, buf, offset + 28, 64);
+            byte[] faceField = new byte[64];
+            byte[] faceBytes = System.Text.Encoding.Unicode.GetBytes(face.Length <= 31 ? face : face.Substring(0, 31));
+            Array.Copy(faceBytes, faceField, faceBytes.Length);
+            Array.Copy(faceField, 0, buf, offset + 28, 64);
         }
 
         public static void ApplyTypography(string face, int pt,
@@ -77,8 +77,8 @@ namespace ValmeLia.Core
                 if (menus) SetLogFont(buf, 224, face, h);
                 if (status) SetLogFont(buf, 316, face, h);
                 if (messages) SetLogFont(buf, 408, face, h);
-                uint fl = NativeMethods.SPIF_UPDATEINIFILE | NativeMethods.SPIF_SENDCHANGE;
-                if (!NativeMethods.SystemParametersInfo(NativeMethods.SPI_SETNONCLIENTMETRICS, 504, buf, fl))
+                uint flags = NativeMethods.SPIF_UPDATEINIFILE | NativeMethods.SPIF_SENDCHANGE;
+                if (!NativeMethods.SystemParametersInfo(NativeMethods.SPI_SETNONCLIENTMETRICS, 504, buf, flags))
                     throw new Exception("Windows refused font metrics change (Win32 error " + Marshal.GetLastWin32Error().ToString() + ")");
             }
             // A separate call, so if the icon step fails, changes already applied above stay in
@@ -90,8 +90,8 @@ namespace ValmeLia.Core
                 if (!NativeMethods.SystemParametersInfo(SPI_GETICONMETRICS, 108, buf, 0))
                     throw new Exception("Could not read icon font (Win32 error " + Marshal.GetLastWin32Error().ToString() + ")");
                 SetLogFont(buf, 16, face, h);
-                uint fl = NativeMethods.SPIF_UPDATEINIFILE | NativeMethods.SPIF_SENDCHANGE;
-                if (!NativeMethods.SystemParametersInfo(SPI_SETICONMETRICS, 108, buf, fl))
+                uint flags = NativeMethods.SPIF_UPDATEINIFILE | NativeMethods.SPIF_SENDCHANGE;
+                if (!NativeMethods.SystemParametersInfo(SPI_SETICONMETRICS, 108, buf, flags))
                     throw new Exception("Windows refused icon font change (Win32 error " + Marshal.GetLastWin32Error().ToString() + ")");
             }
         }

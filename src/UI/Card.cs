@@ -478,8 +478,8 @@ namespace ValmeLia.UI
             // Heading width stops S(28) short of the header button's left edge, or fills to S(24)
             // from the right when there is no button. It is floored at 1, so a wide button cannot
             // give a negative width.
-            int doubleW = headerButton == null ? (Width - ThemeColors.S(24)) : Math.Max(1, headerButton.Left - ThemeColors.S(28));
-            Rectangle hr = new Rectangle(ThemeColors.S(22), ThemeColors.S(5), doubleW, headerIconH);
+            int headingW = headerButton == null ? (Width - ThemeColors.S(24)) : Math.Max(1, headerButton.Left - ThemeColors.S(28));
+            Rectangle hr = new Rectangle(ThemeColors.S(22), ThemeColors.S(5), headingW, headerIconH);
             TextRenderer.DrawText(g, glyph, glyphFont, gr, ThemeColors.CSub, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             TextRenderer.DrawText(g, heading, headingFont, hr, ThemeColors.CText, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 

@@ -184,8 +184,8 @@ namespace ValmeLia.UI
                 // with Width 160, S(24) = 24 and a 60px label, start is 38, so the glyph is drawn
                 // at 38 and the label at 62.
                 int start = (Width - (ThemeColors.S(24) + tw)) / 2;
-                Font g2 = ThemeColors.IconFont(10);
-                TextRenderer.DrawText(g, IconGlyph, g2, new Point(start, (Height - ThemeColors.S(16)) / 2),
+                Font glyphFont = ThemeColors.IconFont(10);
+                TextRenderer.DrawText(g, IconGlyph, glyphFont, new Point(start, (Height - ThemeColors.S(16)) / 2),
                     text, TextFormatFlags.NoPadding);
                 TextRenderer.DrawText(g, Text, Font, new Point(start + ThemeColors.S(24), (Height - ThemeColors.S(16)) / 2),
                     text, TextFormatFlags.NoPadding);
@@ -331,8 +331,8 @@ namespace ValmeLia.UI
             int tw = TextRenderer.MeasureText(text, smallFont).Width;
             // A glyph takes more room than the dot, S(18) against S(15), so a badge with a glyph
             // is built wider: the label width plus S(38) instead of S(32).
-            int h = glyphText != null ? 38 : 32;
-            Size = new Size(tw + ThemeColors.S(h), ThemeColors.S(26));
+            int extraW = glyphText != null ? 38 : 32;
+            Size = new Size(tw + ThemeColors.S(extraW), ThemeColors.S(26));
         }
 
         protected override void OnPaint(PaintEventArgs e)

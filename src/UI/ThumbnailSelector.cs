@@ -222,7 +222,7 @@ namespace ValmeLia.UI
                         using (Pen pen = new Pen(ThemeColors.CTileBorder, 1f)) g.DrawPath(pen, path);
                     }
 
-                    using (Pen divider_pen = new Pen(selected ? ThemeColors.Tint(ThemeColors.CPink, 70) : ThemeColors.CTileBorder, 1f)) g.DrawLine(divider_pen, card.X + ThemeColors.S(8), divider, card.Right - ThemeColors.S(8), divider);
+                    using (Pen dividerPen = new Pen(selected ? ThemeColors.Tint(ThemeColors.CPink, 70) : ThemeColors.CTileBorder, 1f)) g.DrawLine(dividerPen, card.X + ThemeColors.S(8), divider, card.Right - ThemeColors.S(8), divider);
 
                     if (items[i].Image != null)
                     {
