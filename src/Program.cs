@@ -321,7 +321,7 @@ public class Program {
             // construction is still running and the controls may not exist yet. Only the two
             // listed message numbers trigger a theme check.
             if (uiStatusTimer != null && !IsDisposed && !Disposing &&
-                (m.Msg == 0x001A || m.Msg == 0x031A))
+                (m.Msg == NativeMethods.WM_SETTINGCHANGE || m.Msg == 0x031A))
                 RefreshSystemTheme();
         }
 
@@ -1034,7 +1034,7 @@ public class Program {
             // The run log is cleared before the restart and saved after it, so the saved log holds
             // only this restart's entries.
             try { ShellHelper.RunLog.Clear(); ShellHelper.RefreshExplorer(true); ShellHelper.SaveLog();
-                  SetStatus("Explorer was restarted.", Color.FromArgb(52, 199, 89)); }
+                  SetStatus("Explorer was restarted.", ThemeColors.CGreen); }
             catch (Exception ex) { SetStatus("Could not restart Explorer: " + ex.Message, ThemeColors.CRed); }
             Cursor = Cursors.Default;
         }
