@@ -179,7 +179,7 @@ namespace ValmeLia.Core
         {
             Guid parsed;
             if (!Guid.TryParse(id, out parsed)) throw new InvalidOperationException("Invalid custom item identifier.");
-            return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValmeLia", "NavigationItems", parsed.ToString("N"));
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValmeLia", "NavigationItems", parsed.ToString("N"));
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace ValmeLia.Core
         internal static string MakeProxy(Item item, string proxyDirectory, Action<string, string> createShortcut)
         {
             Directory.CreateDirectory(proxyDirectory);
-            string target = System.IO.Path.Combine(proxyDirectory, ProxyShortcut);
+            string target = Path.Combine(proxyDirectory, ProxyShortcut);
             createShortcut(item.Path, target);
             return proxyDirectory;
         }
@@ -327,7 +327,7 @@ namespace ValmeLia.Core
         {
             if (!item.IsFile) return;
             string proxyDirectory = ProxyDirectory(item.Id);
-            string proxy = System.IO.Path.Combine(proxyDirectory, ProxyShortcut);
+            string proxy = Path.Combine(proxyDirectory, ProxyShortcut);
             try
             {
                 if (File.Exists(proxy)) File.Delete(proxy);
@@ -349,9 +349,9 @@ namespace ValmeLia.Core
             {
                 IShellLinkW link = (IShellLinkW)shellLink;
                 link.SetPath(target);
-                string workDir = System.IO.Path.GetDirectoryName(target);
+                string workDir = Path.GetDirectoryName(target);
                 if (!String.IsNullOrEmpty(workDir)) link.SetWorkingDirectory(workDir);
-                link.SetDescription("Open " + System.IO.Path.GetFileName(target));
+                link.SetDescription("Open " + Path.GetFileName(target));
                 ((IPersistFile)shellLink).Save(shortcut, true);
             }
             finally { Marshal.FinalReleaseComObject(shellLink); }

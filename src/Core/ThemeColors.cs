@@ -245,7 +245,7 @@ namespace ValmeLia.Core
         }
         public static Font IconFont(float pt)
         {
-            return ThemeColors.F(ThemeColors.IconFamily, pt, FontStyle.Regular);
+            return F(IconFamily, pt, FontStyle.Regular);
         }
         /// <summary>
         /// ConvertFromUtf32 turns codes above 0xFFFF into a two-character surrogate pair. Invalid

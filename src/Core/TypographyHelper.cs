@@ -71,7 +71,7 @@ namespace ValmeLia.Core
                 byte[] buf = new byte[504];
                 BitConverter.GetBytes(504).CopyTo(buf, 0);
                 if (!NativeMethods.SystemParametersInfo(NativeMethods.SPI_GETNONCLIENTMETRICS, 504, buf, 0))
-                    throw new Exception("Could not read non-client metrics (Win32 error " + Marshal.GetLastWin32Error().ToString() + ")");
+                    throw new Exception("Could not read non-client metrics (Win32 error " + Marshal.GetLastWin32Error() + ")");
                 // Titles patch two font slots, at 24 and 124.
                 if (titles) { SetLogFont(buf, 24, face, h); SetLogFont(buf, 124, face, h); }
                 if (menus) SetLogFont(buf, 224, face, h);
@@ -79,7 +79,7 @@ namespace ValmeLia.Core
                 if (messages) SetLogFont(buf, 408, face, h);
                 uint flags = NativeMethods.SPIF_UPDATEINIFILE | NativeMethods.SPIF_SENDCHANGE;
                 if (!NativeMethods.SystemParametersInfo(NativeMethods.SPI_SETNONCLIENTMETRICS, 504, buf, flags))
-                    throw new Exception("Windows refused font metrics change (Win32 error " + Marshal.GetLastWin32Error().ToString() + ")");
+                    throw new Exception("Windows refused font metrics change (Win32 error " + Marshal.GetLastWin32Error() + ")");
             }
             // A separate call, so if the icon step fails, changes already applied above stay in
             // effect.
@@ -88,11 +88,11 @@ namespace ValmeLia.Core
                 byte[] buf = new byte[108];
                 BitConverter.GetBytes(108).CopyTo(buf, 0);
                 if (!NativeMethods.SystemParametersInfo(SPI_GETICONMETRICS, 108, buf, 0))
-                    throw new Exception("Could not read icon font (Win32 error " + Marshal.GetLastWin32Error().ToString() + ")");
+                    throw new Exception("Could not read icon font (Win32 error " + Marshal.GetLastWin32Error() + ")");
                 SetLogFont(buf, 16, face, h);
                 uint flags = NativeMethods.SPIF_UPDATEINIFILE | NativeMethods.SPIF_SENDCHANGE;
                 if (!NativeMethods.SystemParametersInfo(SPI_SETICONMETRICS, 108, buf, flags))
-                    throw new Exception("Windows refused icon font change (Win32 error " + Marshal.GetLastWin32Error().ToString() + ")");
+                    throw new Exception("Windows refused icon font change (Win32 error " + Marshal.GetLastWin32Error() + ")");
             }
         }
     }

@@ -26,7 +26,7 @@ namespace ValmeLia.UI
             col.Top = ThemeColors.S(68) + ThemeColors.S(18);
             columns.Add(col);
             Controls.Add(col);
-            col.SizeChanged += new System.EventHandler(delegate { UpdateColumnHeight(); });
+            col.SizeChanged += delegate { UpdateColumnHeight(); };
             UpdateColumnHeight();
         }
         void UpdateColumnHeight()
