@@ -13,10 +13,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using System.Windows.Forms;
 using System.Reflection;
 using System.IO;
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using ValmeLia.UI;
 

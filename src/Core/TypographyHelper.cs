@@ -7,8 +7,6 @@
  */
 using System;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace ValmeLia.Core
 {

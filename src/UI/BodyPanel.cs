@@ -3,7 +3,6 @@
  * rather than a flat BackColor.
  */
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using ValmeLia.Core;
 

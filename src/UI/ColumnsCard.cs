@@ -5,7 +5,6 @@
  */
 using System.Collections.Generic;
 using System.Drawing;
-using System.Windows.Forms;
 using ValmeLia.Core;
 
 namespace ValmeLia.UI
