@@ -1054,11 +1054,11 @@ public class Program {
                 // The current style is read again from the registry instead of from initStyle, so
                 // a change made outside the window since it opened is also compared.
                 bool initRibbonOverride = initEx && ShellHelper.RibbonOverrideActive();
-                // Layouts 0 and 1 both need the ribbon style (e); only layout 0 adds the override.
-                // For example, moving from Windows 10 (1) to Windows 7 (0) changes only ribbon and
-                // still needs a restart.
-                bool e = (style <= 1), ribbon = (style == 0), c = (thumbMenu.SelectedIndex == 0);
-                if (e != initEx || ribbon != initRibbonOverride || c != initContext)
+                // Layouts 0 and 1 both need the ribbon style (ex); only layout 0 adds the override.
+                // For example, moving from Windows 10 (1) to Windows 7 (0) changes only
+                // ribbonOverride and still needs a restart.
+                bool ex = (style <= 1), ribbonOverride = (style == 0), classicMenu = (thumbMenu.SelectedIndex == 0);
+                if (ex != initEx || ribbonOverride != initRibbonOverride || classicMenu != initContext)
                     needRestart = styleChanged = true;
             } else if (w7on10.Checked != ShellHelper.RibbonOverrideActive()) {
                 needRestart = styleChanged = true;
