@@ -185,7 +185,7 @@ namespace ValmeLia.UI
             Invalidate();
         }
 
-        /// <summary>Indented body copy right under the header rule - off-theme / credits messages.</summary>
+        /// <summary>Indented body copy under the item above, a short note on it.</summary>
         public void Note(string text)
         {
             // The note is measured against the width minus S(34) but drawn into the width minus
@@ -201,7 +201,7 @@ namespace ValmeLia.UI
             Height = currentY + ThemeColors.S(8);
         }
 
-        /// <summary>Optional sub-heading + full-width control, used inside the About card.</summary>
+        /// <summary>Optional sub-heading + full-width control, used for the layout and menu pickers.</summary>
         public void Section(string sectionTitle, Control control, int heightPx)
         {
             int ry = currentY;
@@ -360,7 +360,7 @@ namespace ValmeLia.UI
             Height = currentY;
         }
 
-        /// <summary>Right-aligned content in the header band, e.g. the colour-order Reset button.</summary>
+        /// <summary>Right-aligned content in the header band, e.g. the Add more button.</summary>
         public void SetHeaderButton(Control button)
         {
             // The button is positioned here and again on every size change, which keeps it S(2)
